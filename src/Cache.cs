@@ -7,6 +7,7 @@ namespace ApplicationBlock.Caching
 	using System.Globalization;
 	using System.Runtime.Caching;
 	using System.Threading;
+	using System.Threading.Tasks;
 	using System.Diagnostics.CodeAnalysis;
 	#endregion
 
@@ -107,6 +108,27 @@ namespace ApplicationBlock.Caching
 
 			//return the cached item
 			return storeValue;
+		}
+
+		public TResult GetOrAdd<TResult>(string key, Func<TResult> valueFactory, TimeSpan retentionInterval)
+			where TResult : class
+		{
+			return this.GetOrAdd(key, valueFactory, retentionInterval.TotalMilliseconds);
+		}
+
+		/// <summary>
+		/// Caches the Task itself, so later callers for the key get the same task.
+		/// </summary>
+		public Task<TResult> GetOrAddAsync<TResult>(string key, Func<Task<TResult>> valueFactory, TimeSpan retentionInterval)
+			where TResult : class
+		{
+			return this.GetOrAdd(key, valueFactory, retentionInterval.TotalMilliseconds);
+		}
+
+		public Task<TResult> GetOrAddAsync<TResult>(string key, Func<Task<TResult>> valueFactory)
+			where TResult : class
+		{
+			return this.GetOrAdd(key, valueFactory, _defaultCachedValueRetentionInterval);
 		}
 
 		public static void SetDefaultCachedValueRetentionInterval(double defaultCachedValueRetentionInterval)

@@ -35,6 +35,11 @@ namespace ApplicationBlock.Caching.Core
 
         #endregion
 
+        internal void CheckVersion()
+        {
+            Version = Options.Monitor?.GetCacheVersionCallback?.Invoke();
+        }
+
 
         public Cache(CacheOptions options)
         {
