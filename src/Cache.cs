@@ -43,7 +43,7 @@ namespace ApplicationBlock.Caching
 		///	Returns a cached item. If the item is not found then it is added to the cache
 		/// </summary>
 		/// <remarks>
-		///	Item types can be anything except for <c>null</c>. <br/>
+		///	Item types can be anything; a <c>null</c> result is returned but not cached. <br/>
 		///	<br/>
 		///	The policy for cached items:<br/>
 		///	 - items are removed from the cache after the retention interval<br/>
@@ -93,8 +93,11 @@ namespace ApplicationBlock.Caching
 						//create the store value
 						storeValue = valueFactory();
 
-						//add this item to the cache
-						this._cache.Set(key, storeValue, CreatePolicy(retentionInterval));
+						//add this item to the cache; MemoryCache takes no null value
+						if (storeValue != null)
+						{
+							this._cache.Set(key, storeValue, CreatePolicy(retentionInterval));
+						}
 					}
 
 				}
@@ -168,21 +171,32 @@ namespace ApplicationBlock.Caching
 		}
 
 		/// <summary>
-		/// The lock is owned by _locks and disposed in Dispose.
+		/// The lock is owned by _locks until UnLock removes it, or disposed in Dispose.
 		/// </summary>
 		[SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
 		private void SetLock(string key)
 		{
-			// One lock per key, created on the first miss and kept until Dispose, so the
-			// dictionary grows with the number of distinct keys.
-			this._locks.GetOrAdd(key, k => new ReaderWriterLockSlim()).EnterWriteLock();
+			// One lock per key while its value is built; UnLock removes it. A caller that waited on
+			// a lock that its holder has since removed lets it go and takes the key's current one.
+			while (true)
+			{
+				var keyLock = this._locks.GetOrAdd(key, k => new ReaderWriterLockSlim());
+				keyLock.EnterWriteLock();
+				ReaderWriterLockSlim current;
+				if (this._locks.TryGetValue(key, out current) && current == keyLock)
+				{
+					return;
+				}
+				keyLock.ExitWriteLock();
+			}
 		}
 
 		private void UnLock(string key)
 		{
-			if (this._locks.ContainsKey(key))
+			ReaderWriterLockSlim keyLock;
+			if (this._locks.TryRemove(key, out keyLock))
 			{
-				this._locks[key].ExitWriteLock();
+				keyLock.ExitWriteLock();
 			}
 		}
 

@@ -45,7 +45,10 @@ namespace ApplicationBlock.Caching
                     if (cachedItem == null)
                     {
                         cachedItem = valueFactory();
-                        _cache.Set(key, cachedItem, CreatePolicy(retentionInterval));
+                        if (cachedItem != null)
+                        {
+                            _cache.Set(key, cachedItem, CreatePolicy(retentionInterval));
+                        }
                     }
                 }
                 finally
@@ -77,14 +80,25 @@ namespace ApplicationBlock.Caching
 
         private void SetLock(string key)
         {
-            _locks.GetOrAdd(key, _ => new ReaderWriterLockSlim()).EnterWriteLock();
+            // UnLock removes the key's lock; a caller that waited on a removed lock takes the
+            // key's current one.
+            while (true)
+            {
+                var keyLock = _locks.GetOrAdd(key, _ => new ReaderWriterLockSlim());
+                keyLock.EnterWriteLock();
+                if (_locks.TryGetValue(key, out var current) && current == keyLock)
+                {
+                    return;
+                }
+                keyLock.ExitWriteLock();
+            }
         }
 
         private void UnLock(string key)
         {
-            if (_locks.ContainsKey(key))
+            if (_locks.TryRemove(key, out var keyLock))
             {
-                _locks[key].ExitWriteLock();
+                keyLock.ExitWriteLock();
             }
         }
 

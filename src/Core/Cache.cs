@@ -94,7 +94,9 @@ namespace ApplicationBlock.Caching.Core
                         // If the factory throws, nothing is stored, the lock is released in
                         // finally and the exception reaches the caller.
                         item = valueFactory();
-                        _cache.Set(key, item, CreatePolicy(retentionInterval));
+                        // A null result is returned but not stored, as MemoryCache takes no null value.
+                        if (item != null)
+                            _cache.Set(key, item, CreatePolicy(retentionInterval));
                     }
                 }
                 finally
@@ -165,15 +167,22 @@ namespace ApplicationBlock.Caching.Core
 
         bool SetLock(string key)
         {
-            // One lock per distinct key. It stays in the dictionary until Dispose.
-            _locks.GetOrAdd(key, k => new ReaderWriterLockSlim()).EnterWriteLock();
-            return true;
+            // One lock per key while its value is built; UnLock removes it. A caller that waited on a
+            // lock that its holder has since removed lets it go and takes the key's current one.
+            while (true)
+            {
+                var rwl = _locks.GetOrAdd(key, k => new ReaderWriterLockSlim());
+                rwl.EnterWriteLock();
+                if (_locks.TryGetValue(key, out var current) && current == rwl)
+                    return true;
+                rwl.ExitWriteLock();
+            }
         }
 
         void UnLock(string key)
         {
             ReaderWriterLockSlim rwl;
-            if (_locks.TryGetValue(key, out rwl))
+            if (_locks.TryRemove(key, out rwl))
                 rwl.ExitWriteLock();
         }
 

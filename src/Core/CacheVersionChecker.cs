@@ -28,7 +28,7 @@ namespace ApplicationBlock.Caching.Core
                 throw new ArgumentNullException("settings.GetVersionCallback  delegate must not be null");
 
             if (settings.CacheVersionCheckFrequency.TotalMilliseconds <= 0)
-                throw new ArgumentNullException("settings.CheckCacheVersionInterval must be greater than 0");
+                throw new ArgumentOutOfRangeException(nameof(settings), "settings.CheckCacheVersionInterval must be greater than 0");
 
             _getCacheVersion = settings.GetCacheVersionCallback;
             _onChangedVersion = onChangedVersion;

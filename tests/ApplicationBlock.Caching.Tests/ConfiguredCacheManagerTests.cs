@@ -23,6 +23,9 @@ namespace ApplicationBlock.Caching.Tests
             Assert.Equal("value2", cache.GetOrAdd("configured.f.short", factory, TimeSpan.FromMilliseconds(50)));
             Assert.Equal("value2", cache.GetOrAdd("configured.f.short", factory, TimeSpan.FromMilliseconds(50)));
             Assert.True(WaitUntil(() => cache.GetOrAdd("configured.f.short", factory, TimeSpan.FromMinutes(1)) == "value3"));
+
+            Assert.Null(cache.GetOrAdd<string>("configured.f.null", () => null));
+            Assert.False(KeepsLockFor(cache, "configured.f"));
         }
 
         [Fact]

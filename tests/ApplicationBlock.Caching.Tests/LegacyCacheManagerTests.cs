@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Threading;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -23,6 +25,13 @@ namespace ApplicationBlock.Caching.Tests
             return true;
         }
 
+        // The per-key lock that a miss takes while its value is built.
+        internal static bool KeepsLockFor(ICache cache, string key)
+        {
+            var locks = cache.GetType().GetField("_locks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cache);
+            return ((IDictionary)locks).Contains(key);
+        }
+
         [Fact]
         public void GetOrAdd_RunsFactoryOncePerKey_AndRebuildsAfterShortRetention()
         {
@@ -35,6 +44,9 @@ namespace ApplicationBlock.Caching.Tests
             Assert.Equal("value2", CacheManager.Cache.GetOrAdd("legacy.a.short", factory, TimeSpan.FromMilliseconds(50)));
             Assert.Equal("value2", CacheManager.Cache.GetOrAdd("legacy.a.short", factory, TimeSpan.FromMilliseconds(50)));
             Assert.True(WaitUntil(() => CacheManager.Cache.GetOrAdd("legacy.a.short", factory, TimeSpan.FromMinutes(1)) == "value3"));
+
+            Assert.Null(CacheManager.Cache.GetOrAdd<string>("legacy.a.null", () => null));
+            Assert.False(KeepsLockFor(CacheManager.Cache, "legacy.a"));
         }
 
         [Fact]
