@@ -38,8 +38,7 @@ namespace ApplicationBlock.Caching
 
     public static void ConfigureMonitor(Func<int> getVersionCallback)
     {
-      // The timer interval is in milliseconds, so 120000 polls the version every two minutes.
-      CacheMonitor.SetGetVersion(getVersionCallback, 120000);
+      CacheMonitor.SetGetVersion(getVersionCallback, Constants.DefaultCheckCacheVersionInterval);
     }
 
     public static ICache Cache => Instance;

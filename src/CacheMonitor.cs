@@ -13,7 +13,7 @@ namespace ApplicationBlock.Caching
     private static readonly object LockObject = new object();
 
     private static Timer _timer;
-    private static double _checkCacheVersionInterval = 120000; // two minutes
+    private static double _checkCacheVersionInterval = Constants.DefaultCheckCacheVersionInterval;
     private static Dictionary<string, CacheMonitor> _monitors;
     private static CacheMonitor _lockedMonitor;
     private static int _originalCacheVersion;

@@ -13,7 +13,7 @@ namespace ApplicationBlock.Caching
 		private static Dictionary<string, CacheVersionChangeMonitor> _monitors;
 		private static CacheVersionChangeMonitor _lockedMonitor;
 		private static int _originalCacheVersion;
-		private static double _checkCacheVersionInterval = 120000;
+		private static double _checkCacheVersionInterval = Constants.DefaultCheckCacheVersionInterval;
 		private static Func<int> _getCacheVersion;
 		internal static bool IsConfigured { get; private set; }
 

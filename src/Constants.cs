@@ -2,12 +2,12 @@ namespace ApplicationBlock.Caching
 {
 	internal struct Constants
 	{
-		internal const double DefaultCheckCacheVersionInterval = 120000;
+		internal const double DefaultCheckCacheVersionInterval = 120000; // two minutes
 
 		/// <summary>
-		/// Ticks per day divided by 10,000 ticks per millisecond gives 86,400,000 ms, one day.
+		/// One day in milliseconds.
 		/// </summary>
-		internal const double DefaultCachedValueRetentionInterval = System.TimeSpan.TicksPerDay/10000;
+		internal const double DefaultCachedValueRetentionInterval = System.TimeSpan.TicksPerDay/System.TimeSpan.TicksPerMillisecond;
 
 		internal const string CacheName = "ApplicationBlock.Caching";
 	}

@@ -7,7 +7,7 @@ namespace ApplicationBlock.Caching
 
     class VersionCache : IDisposable
     {
-        private MemoryCache _cache = new MemoryCache("ApplicationBlock.Caching", null);
+        private MemoryCache _cache = new MemoryCache(Constants.CacheName, null);
         private ConcurrentDictionary<string, ReaderWriterLockSlim> _locks = new ConcurrentDictionary<string, ReaderWriterLockSlim>();
         private bool _isDisposed;
 
@@ -16,7 +16,7 @@ namespace ApplicationBlock.Caching
             // Disposing the store discards every entry at once; later calls use the new empty
             // store.
             _cache.Dispose();
-            _cache = new MemoryCache("ApplicationBlock.Caching", null);
+            _cache = new MemoryCache(Constants.CacheName, null);
         }
 
         public T GetOrAdd<T>(string key, Func<T> valueFactory, double retentionInterval) where T : class

@@ -44,7 +44,7 @@ namespace ApplicationBlock.Caching.Core
         public Cache(CacheOptions options)
         {
             Options = options;
-            _cacheName = "ApplicationBlock.Caching";
+            _cacheName = Constants.CacheName;
             _cache = CreateCache();
         }
 
