@@ -41,15 +41,14 @@ namespace ApplicationBlock.Caching.Configuration
 
             var cacheOptions = Options();
 
-            configurationCallback?.Invoke(cacheOptions);
+            configurationCallback.Invoke(cacheOptions);
 
             return cacheOptions;
         }
 
         public static CacheOptions Options()
         {
-            // The cast holds because Instance only ever creates a Cache.
-            return ((Cache)GetCache()).Options;
+            return Instance.Options;
         }
 
         public static ICache GetCache()
