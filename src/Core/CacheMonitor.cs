@@ -24,7 +24,7 @@ namespace ApplicationBlock.Caching.Core
         public CacheMonitor(CacheMonitorSettings settings)
         {
             UniqueId = Guid.NewGuid().ToString();
-            var notModified = false;
+            var success = false;
 
             try
             {
@@ -32,13 +32,13 @@ namespace ApplicationBlock.Caching.Core
 
                 Monitors.Add(UniqueId, this);
 
-                notModified = true;
+                success = true;
             }
             finally
             {
                 InitializationComplete();
 
-                if (!notModified)
+                if (!success)
                 {
                     Dispose();
                 }
