@@ -151,14 +151,11 @@ namespace ApplicationBlock.Caching
 		/// <returns>The cache policy</returns>
 		private static CacheItemPolicy CreatePolicy(double retentionInterval)
 		{
-			//get the expiration date
-			var expirationDate = DateTimeOffset.Now.AddMilliseconds(retentionInterval);
-
 			//create policy
 			var policy = new CacheItemPolicy
 			{
 				Priority = CacheItemPriority.Default,
-				AbsoluteExpiration = expirationDate,
+				AbsoluteExpiration = DateTimeOffset.Now.AddMilliseconds(retentionInterval),
 			};
 
 			// Without a monitor, items leave only by expiry, Clear or memory trimming.
